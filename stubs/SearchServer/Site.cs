@@ -222,6 +222,21 @@ namespace SearchServer
             var ads = _ads.Where(query.Matches).ToList();
             var html = new StringBuilder("<html><head><title>" + H(q) + " - Google 検索</title></head><body>");
             GoogleAds(html, "tads", ads.Take(1));
+            if (documents.Count == 0)
+            {
+                html.Append("<p>" + H(q) + " に一致する情報は見つかりませんでした。</p>");
+            }
+            else
+            {
+                GoogleResults(html, documents);
+            }
+            GoogleAds(html, "rhs_block", ads.Skip(1).Take(1));
+            GoogleAds(html, "tadsb", ads.Skip(2));
+            return new Response { Body = html + "</body></html>" };
+        }
+
+        private static void GoogleResults(StringBuilder html, List<Document> documents)
+        {
             html.Append("<div id=\"ires\"><ol>");
             foreach (var document in documents)
             {
@@ -245,9 +260,6 @@ namespace SearchServer
                 html.Append("<div class=\"s\"><span class=\"st\">" + H(document.Summary) + "</span></div></div>");
             }
             html.Append("</div>");
-            GoogleAds(html, "rhs_block", ads.Skip(1).Take(1));
-            GoogleAds(html, "tadsb", ads.Skip(2));
-            return new Response { Body = html + "</body></html>" };
         }
 
         private void GoogleAds(StringBuilder html, string id, IEnumerable<Ad> ads)
@@ -284,29 +296,35 @@ namespace SearchServer
 
         /// <summary>
         /// Yahoo search: the older layout (#WS2m, #Si2) and the newer one (.Contents__innerGroupBody,
-        /// .Contents__innerGroupFooter) on one page. Without the top page's cookie it has no results.
+        /// .Contents__innerGroupFooter) on one page. Without the top page's cookie it has no results,
+        /// and more than 99 a page stops the search (code 110).
         /// </summary>
         private Response Yahoo(NameValueCollection parameters, string cookie)
         {
             var p = parameters["p"] ?? "";
-            var html = new StringBuilder("<html><head><title>「" + H(p) + "」の検索結果 - Yahoo!検索</title></head><body>");
+            var query = new Query(p);
+            query.Site = parameters["vs"] ?? query.Site;
+            switch (parameters["vd"])
+            {
+                case "d": query.MaxAge = 1; break;
+                case "w": query.MaxAge = 7; break;
+                case "m1": query.MaxAge = 31; break;
+            }
             bool known;
             lock (_cookies)
             {
                 known = cookie.Split(';').Any(part => part.Trim().StartsWith("B=") && _cookies.Contains(part.Trim().Substring(2)));
             }
-            if (known)
+            var documents = new List<Document>();
+            var related = new List<string>();
+            if (known && Number(parameters["n"], 10) <= 99)
             {
-                var query = new Query(p);
-                query.Site = parameters["vs"] ?? query.Site;
-                switch (parameters["vd"])
-                {
-                    case "d": query.MaxAge = 1; break;
-                    case "w": query.MaxAge = 7; break;
-                    case "m1": query.MaxAge = 31; break;
-                }
-                var documents = Find(query, (Number(parameters["b"], 1) - 1).ToString(), parameters["n"]);
-                var related = query.Keywords.Where(_related.ContainsKey).SelectMany(word => _related[word]).ToList();
+                documents = Find(query, (Number(parameters["b"], 1) - 1).ToString(), parameters["n"]);
+                related = query.Keywords.Where(_related.ContainsKey).SelectMany(word => _related[word]).ToList();
+            }
+            var html = new StringBuilder("<html><head><title>「" + H(p) + "」の検索結果 - Yahoo!検索</title></head><body>");
+            if (documents.Count > 0)
+            {
                 html.Append("<div id=\"WS2m\">");
                 foreach (var document in documents)
                 {
@@ -320,19 +338,19 @@ namespace SearchServer
                     html.Append("<h3 class=\"sw-Card__titleMain\">" + H(document.Title) + "</h3></a><cite>" + H(document.Url.Split(new[] { "//" }, 2, StringSplitOptions.None)[1]) + "</cite>");
                     html.Append("<p class=\"sw-Card__summary\">" + H(document.Summary) + "</p></section></div>");
                 }
-                html.Append("</div><div class=\"Contents__innerGroupFooter\"><ul class=\"unit__list\">");
-                foreach (var word in related)
-                {
-                    html.Append("<li><a href=\"/search?p=" + H(HttpUtility.UrlEncode(word)) + "\">" + H(word) + "</a></li>");
-                }
-                html.Append("</ul></div><div id=\"Si2\">");
-                foreach (var word in related)
-                {
-                    html.Append("<a href=\"/search?p=" + H(HttpUtility.UrlEncode(word)) + "\">" + H(word) + "</a> ");
-                }
                 html.Append("</div>");
             }
-            return new Response { Body = html + "</body></html>" };
+            html.Append("<div class=\"Contents__innerGroupFooter\"><ul class=\"unit__list\">");
+            foreach (var word in related)
+            {
+                html.Append("<li><a href=\"/search?p=" + H(HttpUtility.UrlEncode(word)) + "\">" + H(word) + "</a></li>");
+            }
+            html.Append("</ul></div><div id=\"Si2\">");
+            foreach (var word in related)
+            {
+                html.Append("<a href=\"/search?p=" + H(HttpUtility.UrlEncode(word)) + "\">" + H(word) + "</a> ");
+            }
+            return new Response { Body = html + "</div></body></html>" };
         }
 
         /// <summary>
