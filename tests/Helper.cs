@@ -80,9 +80,10 @@ namespace Renraro.SearchEngine.Tests
                         {
                             var stream = client.GetStream();
                             var head = "";
-                            while (head.EndsWith("\r\n\r\n") == false)
+                            int b;
+                            while (head.EndsWith("\r\n\r\n") == false && (b = stream.ReadByte()) >= 0)
                             {
-                                head += (char)stream.ReadByte();
+                                head += (char)b;
                             }
                             stream.Write(page, 0, page.Length);
                         }
