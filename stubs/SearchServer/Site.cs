@@ -188,9 +188,9 @@ namespace SearchServer
         /// <summary>
         /// The documents that match, sliced.
         /// </summary>
-        private List<Document> Find(Query query, string skip, string take)
+        private List<Document> Find(Query query, int skip, int take)
         {
-            return _documents.Where(query.Matches).Skip(Number(skip, 0)).Take(Number(take, 10)).ToList();
+            return _documents.Where(query.Matches).Skip(skip).Take(take).ToList();
         }
 
         private static int Number(string value, int alt)
@@ -199,7 +199,7 @@ namespace SearchServer
             return int.TryParse(value, out n) ? Math.Max(n, 0) : alt;
         }
 
-        private static string H(string text)
+        private static string Encode(string text)
         {
             return HttpUtility.HtmlEncode(text);
         }
@@ -218,13 +218,13 @@ namespace SearchServer
                 case "qdr:w": query.MaxAge = 7; break;
                 case "qdr:m": query.MaxAge = 31; break;
             }
-            var documents = Find(query, parameters["start"], parameters["num"]);
+            var documents = Find(query, Number(parameters["start"], 0), Number(parameters["num"], 10));
             var ads = _ads.Where(query.Matches).ToList();
-            var html = new StringBuilder("<html><head><title>" + H(q) + " - Google 検索</title></head><body>");
+            var html = new StringBuilder("<html><head><title>" + Encode(q) + " - Google 検索</title></head><body>");
             GoogleAds(html, "tads", ads.Take(1));
             if (documents.Count == 0)
             {
-                html.Append("<p>" + H(q) + " に一致する情報は見つかりませんでした。</p>");
+                html.Append("<p>" + Encode(q) + " に一致する情報は見つかりませんでした。</p>");
             }
             else
             {
@@ -240,14 +240,14 @@ namespace SearchServer
             html.Append("<div id=\"ires\"><ol>");
             foreach (var document in documents)
             {
-                html.Append("<div class=\"g\"><h3 class=\"r\"><a href=\"/url?q=" + H(document.Url) + "&amp;sa=U\">" + H(document.Title) + "</a></h3>");
-                html.Append("<div class=\"s\"><span class=\"st\">" + H(document.Summary) + "</span>");
+                html.Append("<div class=\"g\"><h3 class=\"r\"><a href=\"/url?q=" + Encode(document.Url) + "&amp;sa=U\">" + Encode(document.Title) + "</a></h3>");
+                html.Append("<div class=\"s\"><span class=\"st\">" + Encode(document.Summary) + "</span>");
                 if (document.Sublinks.Count > 0)
                 {
                     html.Append("<table><tbody><tr><td>");
                     foreach (var link in document.Sublinks)
                     {
-                        html.Append("<div><a href=\"/url?q=" + H(link[1]) + "&amp;sa=U\">" + H(link[0]) + "</a></div>");
+                        html.Append("<div><a href=\"/url?q=" + Encode(link[1]) + "&amp;sa=U\">" + Encode(link[0]) + "</a></div>");
                     }
                     html.Append("</td></tr></tbody></table>");
                 }
@@ -256,8 +256,8 @@ namespace SearchServer
             html.Append("</ol></div><div id=\"rso\">");
             foreach (var document in documents)
             {
-                html.Append("<div class=\"g\"><div class=\"r\"><a href=\"" + H(document.Url) + "\"><h3>" + H(document.Title) + "</h3></a></div>");
-                html.Append("<div class=\"s\"><span class=\"st\">" + H(document.Summary) + "</span></div></div>");
+                html.Append("<div class=\"g\"><div class=\"r\"><a href=\"" + Encode(document.Url) + "\"><h3>" + Encode(document.Title) + "</h3></a></div>");
+                html.Append("<div class=\"s\"><span class=\"st\">" + Encode(document.Summary) + "</span></div></div>");
             }
             html.Append("</div>");
         }
@@ -271,8 +271,8 @@ namespace SearchServer
             html.Append("<div id=\"" + id + "\"><ol>");
             foreach (var ad in ads)
             {
-                html.Append("<li><h3><a href=\"/aclk?sa=L&amp;ai=" + _ads.IndexOf(ad) + "&amp;adurl=" + H(HttpUtility.UrlEncode(ad.Destination)) + "\">" + H(ad.Title) + "</a></h3>");
-                html.Append("<span>" + H(ad.Text) + "</span><div><cite>" + H(ad.Cite) + "</cite></div></li>");
+                html.Append("<li><h3><a href=\"/aclk?sa=L&amp;ai=" + _ads.IndexOf(ad) + "&amp;adurl=" + Encode(HttpUtility.UrlEncode(ad.Destination)) + "\">" + Encode(ad.Title) + "</a></h3>");
+                html.Append("<span>" + Encode(ad.Text) + "</span><div><cite>" + Encode(ad.Cite) + "</cite></div></li>");
             }
             html.Append("</ol></div>");
         }
@@ -319,36 +319,36 @@ namespace SearchServer
             var related = new List<string>();
             if (known && Number(parameters["n"], 10) <= 99)
             {
-                documents = Find(query, (Number(parameters["b"], 1) - 1).ToString(), parameters["n"]);
+                documents = Find(query, Number(parameters["b"], 1) - 1, Number(parameters["n"], 10));
                 related = query.Keywords.Where(_related.ContainsKey).SelectMany(word => _related[word]).ToList();
             }
-            var html = new StringBuilder("<html><head><title>「" + H(p) + "」の検索結果 - Yahoo!検索</title></head><body>");
+            var html = new StringBuilder("<html><head><title>「" + Encode(p) + "」の検索結果 - Yahoo!検索</title></head><body>");
             if (documents.Count > 0)
             {
                 html.Append("<div id=\"WS2m\">");
                 foreach (var document in documents)
                 {
-                    html.Append("<div class=\"w\"><div class=\"hd\"><h3><a href=\"" + H(Redirect(document.Url)) + "\">" + H(document.Title) + "</a></h3></div>");
-                    html.Append("<div class=\"bd\"><p>" + H(document.Summary) + "</p></div></div>");
+                    html.Append("<div class=\"w\"><div class=\"hd\"><h3><a href=\"" + Encode(Redirect(document.Url)) + "\">" + Encode(document.Title) + "</a></h3></div>");
+                    html.Append("<div class=\"bd\"><p>" + Encode(document.Summary) + "</p></div></div>");
                 }
                 html.Append("</div><div class=\"Contents__innerGroupBody\">");
                 foreach (var document in documents)
                 {
-                    html.Append("<div><section class=\"sw-Card Algo\"><a class=\"sw-Card__titleInner\" href=\"" + H(Redirect(document.Url)) + "\">");
-                    html.Append("<h3 class=\"sw-Card__titleMain\">" + H(document.Title) + "</h3></a><cite>" + H(document.Url.Split(new[] { "//" }, 2, StringSplitOptions.None)[1]) + "</cite>");
-                    html.Append("<p class=\"sw-Card__summary\">" + H(document.Summary) + "</p></section></div>");
+                    html.Append("<div><section class=\"sw-Card Algo\"><a class=\"sw-Card__titleInner\" href=\"" + Encode(Redirect(document.Url)) + "\">");
+                    html.Append("<h3 class=\"sw-Card__titleMain\">" + Encode(document.Title) + "</h3></a><cite>" + Encode(document.Url.Split(new[] { "//" }, 2, StringSplitOptions.None)[1]) + "</cite>");
+                    html.Append("<p class=\"sw-Card__summary\">" + Encode(document.Summary) + "</p></section></div>");
                 }
                 html.Append("</div>");
             }
             html.Append("<div class=\"Contents__innerGroupFooter\"><ul class=\"unit__list\">");
             foreach (var word in related)
             {
-                html.Append("<li><a href=\"/search?p=" + H(HttpUtility.UrlEncode(word)) + "\">" + H(word) + "</a></li>");
+                html.Append("<li><a href=\"/search?p=" + Encode(HttpUtility.UrlEncode(word)) + "\">" + Encode(word) + "</a></li>");
             }
             html.Append("</ul></div><div id=\"Si2\">");
             foreach (var word in related)
             {
-                html.Append("<a href=\"/search?p=" + H(HttpUtility.UrlEncode(word)) + "\">" + H(word) + "</a> ");
+                html.Append("<a href=\"/search?p=" + Encode(HttpUtility.UrlEncode(word)) + "\">" + Encode(word) + "</a> ");
             }
             return new Response { Body = html + "</div></body></html>" };
         }
@@ -370,10 +370,10 @@ namespace SearchServer
             var p = parameters["p"] ?? "";
             var query = new Query(p);
             var ads = _ads.Where(query.Matches).Skip(Number(parameters["pstart"], 1) - 1).ToList();
-            var html = new StringBuilder("<html><head><title>「" + H(p) + "」のスポンサーサイト - Yahoo!検索</title></head><body><div id=\"contents\">");
+            var html = new StringBuilder("<html><head><title>「" + Encode(p) + "」のスポンサーサイト - Yahoo!検索</title></head><body><div id=\"contents\">");
             if (ads.Count == 0)
             {
-                html.Append("<div class=\"error\">「" + H(p) + "」に一致するスポンサーサイトはありません。</div>");
+                html.Append("<div class=\"error\">「" + Encode(p) + "」に一致するスポンサーサイトはありません。</div>");
                 html.Append("<ul><li><a href=\"http://search.yahoo.co.jp/\">Yahoo!検索</a></li><li><a href=\"http://www.yahoo.co.jp/\">Yahoo! JAPAN</a></li></ul>");
             }
             else
@@ -381,7 +381,7 @@ namespace SearchServer
                 html.Append("<ul>");
                 foreach (var ad in ads)
                 {
-                    html.Append("<li><a href=\"" + CLICK + _ads.IndexOf(ad) + "\">" + H(ad.Title) + "</a><p>" + H(ad.Text) + "</p><cite>" + H(ad.Cite) + "</cite></li>");
+                    html.Append("<li><a href=\"" + CLICK + _ads.IndexOf(ad) + "\">" + Encode(ad.Title) + "</a><p>" + Encode(ad.Text) + "</p><cite>" + Encode(ad.Cite) + "</cite></li>");
                 }
                 html.Append("</ul>");
             }
