@@ -40,14 +40,14 @@ namespace Renraro.Common
         /// <returns>読み終わったらtrue。取得できないか時間切れならfalse</returns>
         public bool NavigateWait(string url, bool useHttp = false)
         {
-            var html = useHttp ? TryGet(url) : null;
-            if (useHttp && html == null)
-            {
-                return false;
-            }
             _completed = false;
             if (useHttp)
             {
+                var html = TryGet(url);
+                if (html == null)
+                {
+                    return false;
+                }
                 DocumentText = html;
             }
             else
