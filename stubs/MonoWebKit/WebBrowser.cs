@@ -46,9 +46,12 @@ namespace Mono.WebKit
             LoadFinished?.Invoke(this, new LoadFinishedEventArgs(BLANK));
         }
 
+        /// <summary>
+        /// Starts with the empty page; Mono subscribes to the load events only after this.
+        /// </summary>
         public bool Load(IntPtr handle, int width, int height)
         {
-            _document = new Document(this, new HtmlParser().ParseDocument(""));
+            Show("");
             return true;
         }
 
