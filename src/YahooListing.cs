@@ -177,13 +177,17 @@ namespace Renraro.SearchEngine
         /// <returns>リダイレクトの結果</returns>
         public string GetRedirect(string url, WaitBrowser browser)
         {
+            var useCookie = browser.Http.UseCookie;
+            var userAgent = browser.Http.UserAgent;
             // useragentがリダイレクトページと同じだとクッキーが無くても自動遷移されてしまう
             browser.Http.UserAgent = "Mozilla/5.0 (Windows NT 6.3; Trident/7.0; Touch; rv:11.0) like Gecko";
             browser.Http.UseCookie = true;
 
             CheckCookie(browser);
+            browser.Http.Cookies = _cc;
             // extrequireみたいな古いのはリダイレクトしてくれない
             var result = browser.Http.GetRedirectURL(url);
+            ResetBrowser(browser, useCookie, userAgent);
 
             return result;
         }

@@ -76,9 +76,13 @@ namespace Renraro.SearchEngine.Tests
             Assert.Equal(new[] { "Coffee subscription", "Coffee machines on sale" }, Helper.Titles(results));
             Assert.Equal("Fresh beans every month, first bag free.", results[0].Summary);
             Assert.Equal("machines.example.com", results[1].Cite);
+            // The cookie kept from the top page is sent with the click URL, and the caller's settings are put back.
             using (var browser = new WaitBrowser())
             {
+                browser.Http.UserAgent = "caller";
                 Assert.Equal("https://machines.example.com/sale", engine.GetRedirect(results[1].Url, browser));
+                Assert.Equal("caller", browser.Http.UserAgent);
+                Assert.False(browser.Http.UseCookie);
             }
         }
     }

@@ -178,7 +178,8 @@ namespace SearchServer
                     int ad;
                     if (int.TryParse(query["ad"], out ad) && ad >= 0 && ad < _ads.Count)
                     {
-                        return new Response { Status = 302, Location = _ads[ad].Destination };
+                        // Without the top page's cookie the click page stays and leads nowhere.
+                        return Known(cookie) ? new Response { Status = 302, Location = _ads[ad].Destination } : new Response { Body = "<html><head><title>Yahoo!</title></head><body></body></html>" };
                     }
                     break;
             }
@@ -295,6 +296,17 @@ namespace SearchServer
         }
 
         /// <summary>
+        /// Whether the Cookie header holds a cookie that the top page set.
+        /// </summary>
+        private bool Known(string cookie)
+        {
+            lock (_cookies)
+            {
+                return cookie.Split(';').Any(part => part.Trim().StartsWith("B=") && _cookies.Contains(part.Trim().Substring(2)));
+            }
+        }
+
+        /// <summary>
         /// Yahoo search: the older layout (#WS2m, #Si2) and the newer one (.Contents__innerGroupBody,
         /// .Contents__innerGroupFooter) on one page. Without the top page's cookie it has no results,
         /// and more than 99 a page stops the search (code 110).
@@ -310,11 +322,7 @@ namespace SearchServer
                 case "w": query.MaxAge = 7; break;
                 case "m1": query.MaxAge = 31; break;
             }
-            bool known;
-            lock (_cookies)
-            {
-                known = cookie.Split(';').Any(part => part.Trim().StartsWith("B=") && _cookies.Contains(part.Trim().Substring(2)));
-            }
+            var known = Known(cookie);
             var documents = new List<Document>();
             var related = new List<string>();
             if (known && Number(parameters["n"], 10) <= 99)
