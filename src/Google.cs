@@ -365,14 +365,14 @@ namespace Renraro.SearchEngine
             // Assumes an "about:" href contains "http"; without it IndexOf returns -1 and
             // Substring throws, which the caller catches and drops the result.
             var url = motoUrl.Substring(lower.IndexOf("http"));
-            if (lower.IndexOf("&sa=") < 0)
+            if (url.ToLower().IndexOf("&sa=") < 0)
             {
                 // url = about:hogehttp:....
                 return url;
             }
             // The cut uses the first "&sa=" in the url after "http", so any "&sa=" sitting in the
             // about: prefix is ignored here.
-            var pos = url.IndexOf("&sa=");
+            var pos = url.ToLower().IndexOf("&sa=");
             url = url.Substring(0, pos);
             return url;
         }

@@ -276,9 +276,9 @@ namespace Renraro.SearchEngine
 			if(temp.StartsWith("about:")==false) return motoUrl;
 
 			ret = motoUrl.Substring(temp.IndexOf("http"));
-			if(temp.IndexOf("&sa=")<0) return ret;
+			if(ret.ToLower().IndexOf("&sa=")<0) return ret;
 
-			ret = ret.Substring(0,ret.IndexOf("&sa="));
+			ret = ret.Substring(0,ret.ToLower().IndexOf("&sa="));
 			return ret;
 		}
 		/// <summary>
