@@ -67,6 +67,7 @@ namespace Renraro.SearchEngine
 				}
 				catch (Exception ex)
 				{
+					ResetBrowser(browser, useCookie, userAgent);
 					if (HttpUtil.AllowSkip(ex) == false)
 					{
 						throw ex;
@@ -155,7 +156,7 @@ namespace Renraro.SearchEngine
 			if (cond.Page > 1)
 			{
 				SB.Append("&b=");
-				SB.Append(cond.HitNumber * (cond.Page - 1) + 1);
+				SB.Append((cond.HitNumber == 100 ? 99 : cond.HitNumber) * (cond.Page - 1) + 1);
 			}
 
 			// The saved session cookies are installed just before the request. ResetBrowser then

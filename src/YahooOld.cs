@@ -112,6 +112,7 @@ namespace Renraro.SearchEngine
                 }
                 catch (System.Exception ex)
                 {
+                    ResetBrowser(browser, useCookie, userAgent);
                     if (HttpUtil.AllowSkip(ex) == false)
                     {
                         // "throw ex" resets the exception's stack trace. Errors that
@@ -226,7 +227,7 @@ namespace Renraro.SearchEngine
                 url.Append("&b=");
                 // The offset is one-based here: HitNumber 10 on page 2 gives b=11, and 90 gives
                 // b=91.
-                url.Append(cond.HitNumber * (cond.Page - 1) + 1);
+                url.Append((cond.HitNumber == 100 ? 99 : cond.HitNumber) * (cond.Page - 1) + 1);
             }
 
             browser.Http.Cookies = _cc;
