@@ -84,12 +84,12 @@ namespace Renraro.SearchEngine
 
         /// <summary>
         /// Refreshes _cc from TOP on the first call and again every COOKIE_RESET_COUNT (20)
-        /// searches. Errors that HttpUtil.AllowSkip accepts leave _cc and the count unchanged, so
-        /// the next call tries again.
+        /// searches. Errors that HttpUtil.AllowSkip accepts leave _cc unchanged and the count at
+        /// COOKIE_RESET_COUNT or above, so the next call tries again.
         /// </summary>
         private void CheckCookie(WaitBrowser browser)
         {
-            if (_searchCount == 0 || _searchCount == COOKIE_RESET_COUNT)
+            if (_searchCount == 0 || _searchCount >= COOKIE_RESET_COUNT)
             {
                 browser.Http.Cookies = new CookieCollection();
                 try
@@ -103,6 +103,7 @@ namespace Renraro.SearchEngine
                     {
                         throw ex;
                     }
+                    _searchCount = COOKIE_RESET_COUNT;
                     return;
                 }
                 _cc = browser.Http.ResponseCookies;
@@ -259,10 +260,14 @@ namespace Renraro.SearchEngine
                 {
                     continue;
                 }
-                // An li nested inside another li is listed by both and also by each ul it sits in,
-                // so it would be added more than once.
+                // An li nested inside another li is listed by each ul it sits in, so only the ul's
+                // own items are taken from it.
                 foreach (HtmlElement itemElement in itemCollection)
                 {
+                    if (itemElement.Parent != element)
+                    {
+                        continue;
+                    }
                     result = new SearchResult();
                     aCollection = itemElement.GetElementsByTagName("a");
                     if (aCollection != null && aCollection.Count > 0)
