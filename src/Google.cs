@@ -210,7 +210,7 @@ namespace Renraro.SearchEngine
         /// <returns>検索結果リスト</returns>
         protected List<SearchResult> parse(WaitBrowser browser)
         {
-            var doc = ((WebBrowser)browser).Document;
+            var doc = browser.Document;
             if (doc == null)
             {
                 return null;
@@ -495,7 +495,7 @@ namespace Renraro.SearchEngine
         /// <param name="browser">ブラウザ</param>
         private void parseListing(WaitBrowser browser)
         {
-            var doc = ((WebBrowser)browser).Document;
+            var doc = browser.Document;
             _listings.Clear();
             if (doc == null)
             {

@@ -182,7 +182,7 @@ namespace Renraro.SearchEngine
 			if(StringUtil.IsKara(doc.Title)) return null;
 			if(doc.Title.IndexOf("Google")<0) return null;
 
-			HtmlElement retElement = doc.GetElementById("rso");;
+			HtmlElement retElement = doc.GetElementById("rso");
 			if(retElement==null)
 			{
 				return new List<SearchResult>();
@@ -238,7 +238,7 @@ namespace Renraro.SearchEngine
 				{
 					result.Url = ParseLinkUrl(CommonUtil.GetHref(partBox));
 				}
-				catch(Exception ex)
+				catch(Exception)
 				{
 					continue;
 				}
@@ -317,7 +317,7 @@ namespace Renraro.SearchEngine
 
 			int i = 0;
 			HtmlElement a;
-			SearchResult result;;
+			SearchResult result;
 
 			while(true)
 			{
@@ -341,12 +341,10 @@ namespace Renraro.SearchEngine
 					result.Url = CutUrl(CommonUtil.GetHref(a));
 
 				}
-				catch(Exception ex)
+				catch(Exception)
 				{
 					continue;
 				}
-
-				tbody = a;
 
 				result.Summary = StringUtil.KaraTo(ahTags.InnerText,"");
 

@@ -201,7 +201,7 @@ namespace Renraro.SearchEngine
 			{
 				return motoUrl;
 			}
-			ret = spliter[0].Replace("*", "").ToString() + temps[2];
+			ret = spliter[0].Replace("*", "") + temps[2];
 			return HttpUtility.UrlDecode(ret, Encoding.UTF8);
 		}
 
@@ -236,9 +236,7 @@ namespace Renraro.SearchEngine
 			SearchResult result;
 			IElement ele;
 			IHtmlCollection<IElement> h3, pes, aes, cites;
-			int i = 0;
 			string className = null;
-			string link = null;
 
 			foreach (IElement element in eles)
 			{
@@ -248,48 +246,42 @@ namespace Renraro.SearchEngine
 				className = StringUtil.NullToKara(ele.ClassName).ToLower();
 				if (className.IndexOf("answerimage") < 0 && className.IndexOf("algo") >= 0)
 				{
-					i++;
 					result = new SearchResult();
 
-					h3 = ((IElement)element).GetElementsByTagName("h3");
+					h3 = element.GetElementsByTagName("h3");
 					foreach (IElement eh3 in h3)
 					{
-						IHtmlElement wkEle = (IHtmlElement)eh3;
-						className = StringUtil.NullToKara(wkEle.ClassName).ToLower();
+						className = StringUtil.NullToKara(eh3.ClassName).ToLower();
 						if (className.IndexOf(YAHOO_SET_CLASS_H3_TITLE) >= 0)
 						{
-							result.Title = wkEle.Text();
+							result.Title = eh3.Text();
 						}
 					}
 
-					pes = ((IElement)element).GetElementsByTagName("p");
+					pes = element.GetElementsByTagName("p");
 					foreach (IElement ep in pes)
 					{
-						IHtmlElement wkEle = (IHtmlElement)ep;
-						className = StringUtil.NullToKara(wkEle.ClassName).ToLower();
+						className = StringUtil.NullToKara(ep.ClassName).ToLower();
 						if (className.IndexOf(YAHOO_SET_CLASS_P_SUMMARY) >= 0)
 						{
-							result.Summary = wkEle.Text();
+							result.Summary = ep.Text();
 						}
 					}
 
-					aes = ((IElement)element).GetElementsByTagName("a");
+					aes = element.GetElementsByTagName("a");
 					foreach (IElement ea in aes)
 					{
-						IHtmlElement wkEle = (IHtmlElement)ea;
-						className = StringUtil.NullToKara(wkEle.ClassName).ToLower();
+						className = StringUtil.NullToKara(ea.ClassName).ToLower();
 						if (className.IndexOf(YAHOO_SET_CLASS_A_TITLE_INNER) >= 0)
 						{
-							link = wkEle.GetAttribute("href");
-							result.Url = LinkUrlParse(link);
+							result.Url = LinkUrlParse(ea.GetAttribute("href"));
 						}
 					}
 
-					cites = ((IElement)element).GetElementsByTagName("cite");
+					cites = element.GetElementsByTagName("cite");
 					foreach (IElement ecite in cites)
 					{
-						IHtmlElement wkEle = (IHtmlElement)ecite;
-						result.Cite = wkEle.Text();
+						result.Cite = ecite.Text();
 						break;
 					}
 

@@ -213,7 +213,7 @@ namespace Renraro.SearchEngine
         /// <returns>検索結果リスト</returns>
         private List<SearchResult> parse(WaitBrowser browser)
         {
-            var doc = ((WebBrowser)browser).Document;
+            var doc = browser.Document;
             if (doc == null)
             {
                 return null;

@@ -279,7 +279,7 @@ namespace Renraro.SearchEngine
             {
                 return motoUrl;
             }
-            var tagetUrl = splitter[0].Replace("*", "").ToString() + r[2];
+            var tagetUrl = splitter[0].Replace("*", "") + r[2];
             return HttpUtility.UrlDecode(tagetUrl, System.Text.Encoding.UTF8);
         }
 
@@ -290,7 +290,7 @@ namespace Renraro.SearchEngine
         /// <returns>検索結果リスト</returns>
         private List<SearchResult> parse(WaitBrowser browser)
         {
-            var doc = ((WebBrowser)browser).Document;
+            var doc = browser.Document;
             if (doc == null)
             {
                 return null;
@@ -411,7 +411,7 @@ namespace Renraro.SearchEngine
         /// <param name="browser">ブラウザ</param>
         private void parseKanrenWords(WaitBrowser browser)
         {
-            var doc = ((WebBrowser)browser).Document;
+            var doc = browser.Document;
             _kanrenWords.Clear();
             if (doc == null)
             {
