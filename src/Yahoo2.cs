@@ -192,16 +192,16 @@ namespace Renraro.SearchEngine
 		private string LinkUrlParse(string motoUrl)
 		{
 			if (StringUtil.IsKara(motoUrl)) return "";
-			string[] spliter = new string[1] { "**http" };
+			string[] splitter = new string[1] { "**http" };
 			string[] temps;
 			string ret = "";
 
-			temps = motoUrl.Split(spliter, StringSplitOptions.None);
+			temps = motoUrl.Split(splitter, StringSplitOptions.None);
 			if (temps.Length < 3)
 			{
 				return motoUrl;
 			}
-			ret = spliter[0].Replace("*", "") + temps[2];
+			ret = splitter[0].Replace("*", "") + temps[2];
 			return HttpUtility.UrlDecode(ret, Encoding.UTF8);
 		}
 

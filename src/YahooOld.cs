@@ -279,8 +279,8 @@ namespace Renraro.SearchEngine
             {
                 return motoUrl;
             }
-            var tagetUrl = splitter[0].Replace("*", "") + r[2];
-            return HttpUtility.UrlDecode(tagetUrl, System.Text.Encoding.UTF8);
+            var targetUrl = splitter[0].Replace("*", "") + r[2];
+            return HttpUtility.UrlDecode(targetUrl, System.Text.Encoding.UTF8);
         }
 
         /// <summary>
