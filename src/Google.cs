@@ -228,16 +228,16 @@ namespace Renraro.SearchEngine
             {
                 return new List<SearchResult>();
             }
-            var olCollection = iresElement.GetElementsByTagName("ol");
-            if (olCollection == null || olCollection.Count == 0)
+            var collection = iresElement.GetElementsByTagName("ol");
+            if (collection == null || collection.Count == 0)
             {
                 return new List<SearchResult>();
             }
 
             // ol
-            var olElement = olCollection[0];
+            var olElement = collection[0];
             var childElement = olElement.FirstChild;
-            HtmlElement dElement, aElement, divElement;
+            HtmlElement h3Element, aElement, divElement;
             SearchResult result;
             var results = new List<SearchResult>();
             var n = 0;
@@ -267,29 +267,29 @@ namespace Renraro.SearchEngine
                 try
                 {
                     // when img exists, it is news
-                    olCollection = childElement.GetElementsByTagName("img");
+                    collection = childElement.GetElementsByTagName("img");
                 }
                 catch (System.NullReferenceException)
                 {
                     continue;
                 }
-                if (olCollection != null)
+                if (collection != null)
                 {
-                    if (olCollection.Count > 0)
+                    if (collection.Count > 0)
                     {
                         continue;
                     }
                 }
-                olCollection = childElement.GetElementsByTagName("h3");
-                if (olCollection != null && olCollection.Count != 0)
+                collection = childElement.GetElementsByTagName("h3");
+                if (collection != null && collection.Count != 0)
                 {
-                    dElement = olCollection[0];
-                    if (dElement != null)
+                    h3Element = collection[0];
+                    if (h3Element != null)
                     {
-                        olCollection = dElement.GetElementsByTagName("a");
-                        if (olCollection != null && olCollection.Count != 0)
+                        collection = h3Element.GetElementsByTagName("a");
+                        if (collection != null && collection.Count != 0)
                         {
-                            aElement = olCollection[0];
+                            aElement = collection[0];
                             result = new SearchResult();
                             result.Title = StringUtil.KaraTo(aElement.InnerText, "");
                             try
@@ -305,11 +305,11 @@ namespace Renraro.SearchEngine
 
                             // The summary comes only from a span with class "st" in the div right
                             // after the h3; if several match, the last one wins.
-                            divElement = dElement.NextSibling;
+                            divElement = h3Element.NextSibling;
                             if (divElement != null && divElement.TagName.ToLower() == "div")
                             {
-                                olCollection = divElement.GetElementsByTagName("span");
-                                foreach (HtmlElement element in olCollection)
+                                collection = divElement.GetElementsByTagName("span");
+                                foreach (HtmlElement element in collection)
                                 {
                                     if (element.GetAttribute("className") == "st")
                                     {
@@ -326,14 +326,14 @@ namespace Renraro.SearchEngine
                             {
                                 if (divElement.TagName.ToLower() == "div")
                                 {
-                                    olCollection = divElement.GetElementsByTagName("table");
-                                    if (olCollection != null)
+                                    collection = divElement.GetElementsByTagName("table");
+                                    if (collection != null)
                                     {
                                         // Sublinks are read only when the following div holds
                                         // exactly one table.
-                                        if (olCollection.Count == 1)
+                                        if (collection.Count == 1)
                                         {
-                                            var subTable = olCollection[0];
+                                            var subTable = collection[0];
                                             parseSubTable(results, subTable);
                                         }
                                     }
@@ -410,26 +410,26 @@ namespace Renraro.SearchEngine
         /// <param name="subTable">サブテーブル</param>
         private void parseSubTable(List<SearchResult> results, HtmlElement subTable)
         {
-            var olCollection = subTable.GetElementsByTagName("tbody");
-            if (olCollection == null || olCollection.Count == 0)
+            var collection = subTable.GetElementsByTagName("tbody");
+            if (collection == null || collection.Count == 0)
             {
                 return;
             }
-            var tbodyElement = olCollection[0];
+            var tbodyElement = collection[0];
 
-            olCollection = tbodyElement.GetElementsByTagName("tr");
-            if (olCollection == null || olCollection.Count == 0)
+            collection = tbodyElement.GetElementsByTagName("tr");
+            if (collection == null || collection.Count == 0)
             {
                 return;
             }
-            tbodyElement = olCollection[0];
+            tbodyElement = collection[0];
 
-            olCollection = tbodyElement.GetElementsByTagName("td");
-            if (olCollection == null || olCollection.Count == 0)
+            collection = tbodyElement.GetElementsByTagName("td");
+            if (collection == null || collection.Count == 0)
             {
                 return;
             }
-            var tdElement = olCollection[0];
+            var tdElement = collection[0];
             var childElement = tdElement.FirstChild;
             HtmlElement aElement;
             SearchResult result;
@@ -449,10 +449,10 @@ namespace Renraro.SearchEngine
                 {
                     continue;
                 }
-                olCollection = childElement.GetElementsByTagName("a");
-                if (olCollection != null && olCollection.Count != 0)
+                collection = childElement.GetElementsByTagName("a");
+                if (collection != null && collection.Count != 0)
                 {
-                    aElement = olCollection[0];
+                    aElement = collection[0];
                     result = new SearchResult();
                     result.Title = StringUtil.KaraTo(aElement.InnerText, "");
                     try
@@ -544,7 +544,7 @@ namespace Renraro.SearchEngine
                 return;
             }
             var child = ol.FirstChild;
-            HtmlElementCollection colCite = null, childs = null;
+            HtmlElementCollection colCite = null, aTitles = null;
             HtmlElement aTitle = null, aCite = null;
             string tagName = null;
             SearchResult result = null;
@@ -567,11 +567,11 @@ namespace Renraro.SearchEngine
                     tagName = element.TagName.ToLower();
                     if (tagName == "h3")
                     {
-                        childs = element.GetElementsByTagName("a");
+                        aTitles = element.GetElementsByTagName("a");
                         // If an li has several h3 children, the last one's link wins.
-                        if (childs.Count > 0)
+                        if (aTitles.Count > 0)
                         {
-                            aTitle = childs[0];
+                            aTitle = aTitles[0];
                             result.Title = aTitle.InnerText;
                             result.Url = ParseListingUrl(CommonUtil.GetHref(aTitle));
                         }

@@ -50,7 +50,7 @@ namespace Renraro.SearchEngine
 		{
 			StringBuilder SB = new StringBuilder();
 			int n = 0;
-			bool comFlag = false;
+			bool hasOr = false;
 			// The caller's HTTP settings are saved here so ResetBrowser can put them back after
 			// the search overrides them.
 			bool useCookie = browser.Http.UseCookie;
@@ -82,10 +82,10 @@ namespace Renraro.SearchEngine
 					if(n>0) SB.Append("+");
 					// "OR+" goes before every OR keyword except the first. For example, a b c
 					// becomes a+b+OR+c.
-					if(comFlag) SB.Append("OR+");
+					if(hasOr) SB.Append("OR+");
 					SB.Append(HttpUtility.UrlEncode(keyword,Encoding.UTF8));
 					n++;
-					comFlag = true;
+					hasOr = true;
 				}
 				foreach(string keyword in cond.KeywordsNot)
 				{
@@ -182,13 +182,13 @@ namespace Renraro.SearchEngine
 			if(StringUtil.IsKara(doc.Title)) return null;
 			if(doc.Title.IndexOf("Google")<0) return null;
 
-			HtmlElement retElement = doc.GetElementById("rso");
-			if(retElement==null)
+			HtmlElement rsoElement = doc.GetElementById("rso");
+			if(rsoElement==null)
 			{
 				return new List<SearchResult>();
 			}
 
-			HtmlElementCollection eles = retElement.Children;
+			HtmlElementCollection eles = rsoElement.Children;
 			if(eles==null || eles.Count==0) return new List<SearchResult>();
 
 			List<SearchResult> results = new List<SearchResult>();
@@ -269,13 +269,13 @@ namespace Renraro.SearchEngine
 		private string ParseLinkUrl(string motoUrl)
 		{
 			if(StringUtil.IsKara(motoUrl)) return "";
-			string temp;
+			string lower;
 			string ret;
 
-			temp = motoUrl.ToLower();
-			if(temp.StartsWith("about:")==false) return motoUrl;
+			lower = motoUrl.ToLower();
+			if(lower.StartsWith("about:")==false) return motoUrl;
 
-			ret = motoUrl.Substring(temp.IndexOf("http"));
+			ret = motoUrl.Substring(lower.IndexOf("http"));
 			if(ret.ToLower().IndexOf("&sa=")<0) return ret;
 
 			ret = ret.Substring(0,ret.ToLower().IndexOf("&sa="));
@@ -288,8 +288,8 @@ namespace Renraro.SearchEngine
 		private string ParseListingUrl(string motoUrl)
 		{
 			if(StringUtil.IsKara(motoUrl)) return "";
-			string temp = motoUrl.ToLower();
-			if(temp.IndexOf("adurl=")<0) return motoUrl;
+			string lower = motoUrl.ToLower();
+			if(lower.IndexOf("adurl=")<0) return motoUrl;
 
 			StringParser SP = new StringParser(motoUrl);
 			string ret = SP.GetSplitWord("adurl=");
@@ -313,7 +313,7 @@ namespace Renraro.SearchEngine
 			if(tds==null ||tds.Count==0) return;
 			
 			HtmlElement td = tds[0];
-			HtmlElement ahTags = td.FirstChild;
+			HtmlElement child = td.FirstChild;
 
 			int i = 0;
 			HtmlElement a;
@@ -322,13 +322,13 @@ namespace Renraro.SearchEngine
 			while(true)
 			{
 				if(i!=0)
-					ahTags = ahTags.NextSibling;
+					child = child.NextSibling;
 				i++;
-				if(ahTags==null) break;
+				if(child==null) break;
 
-				if(ahTags.TagName.ToLower()!="div") continue;
+				if(child.TagName.ToLower()!="div") continue;
 	
-				HtmlElementCollection As = ahTags.GetElementsByTagName("a");
+				HtmlElementCollection As = child.GetElementsByTagName("a");
 				if(As==null ||As.Count==0) continue;
 	
 				a = As[0];
@@ -346,7 +346,7 @@ namespace Renraro.SearchEngine
 					continue;
 				}
 
-				result.Summary = StringUtil.KaraTo(ahTags.InnerText,"");
+				result.Summary = StringUtil.KaraTo(child.InnerText,"");
 
 				results.Add(result);
 
@@ -410,8 +410,8 @@ namespace Renraro.SearchEngine
 			HtmlElement child = ol.FirstChild;
 			HtmlElementCollection cites = null;
 			HtmlElement cite = null;
-			HtmlElementCollection divas = null;
-			HtmlElement diva = null;
+			HtmlElementCollection aTitles = null;
+			HtmlElement aTitle = null;
 			string tagName = null;
 			SearchResult result = null;
 
@@ -430,12 +430,12 @@ namespace Renraro.SearchEngine
 					tagName = ele.TagName.ToLower();
 					if(tagName=="h3")
 					{
-						divas = ele.GetElementsByTagName("a");
-						if(divas.Count>0)
+						aTitles = ele.GetElementsByTagName("a");
+						if(aTitles.Count>0)
 						{
-							diva = divas[0];
-							result.Title = diva.InnerText;
-							result.Url = ParseListingUrl(CommonUtil.GetHref(diva));
+							aTitle = aTitles[0];
+							result.Title = aTitle.InnerText;
+							result.Url = ParseListingUrl(CommonUtil.GetHref(aTitle));
 						}
 					}
 					else if(tagName=="span")

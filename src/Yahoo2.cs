@@ -46,7 +46,7 @@ namespace Renraro.SearchEngine
 		{
 			StringBuilder	SB = new StringBuilder();
 			int n = 0;
-			bool comFlag = false;
+			bool hasOr = false;
 			bool useCookie = browser.Http.UseCookie;
 			string userAgent = browser.Http.UserAgent;
 
@@ -98,10 +98,10 @@ namespace Renraro.SearchEngine
 				{
 					if (StringUtil.IsKara(keyword)) continue;
 					if (n > 0) SB.Append("+");
-					if (comFlag) SB.Append("OR+");
+					if (hasOr) SB.Append("OR+");
 					SB.Append(HttpUtility.UrlEncode(keyword, Encoding.UTF8));
 					n++;
-					comFlag = true;
+					hasOr = true;
 				}
 				foreach (string keyword in cond.KeywordsNot)
 				{
@@ -227,9 +227,9 @@ namespace Renraro.SearchEngine
 				return new List<SearchResult>();
 			}
 
-			IElement retElement = resultListEles[0];
+			IElement resultListEle = resultListEles[0];
 			
-			IHtmlCollection<IElement> eles = retElement.Children;
+			IHtmlCollection<IElement> eles = resultListEle.Children;
 			if (eles == null || eles.Length == 0) return new List<SearchResult>();
 
 			List<SearchResult> results = new List<SearchResult>();
@@ -310,15 +310,15 @@ namespace Renraro.SearchEngine
 			if (StringUtil.IsKara(doc.Title)) return;
 			if (doc.Title.IndexOf("Yahoo") < 0) return;
 
-			IHtmlCollection<IElement> p3LButtonEles = doc.GetElementsByClassName(YAHOO_KANRENWORD_CLASS_NAME_FIRST);
-			if (p3LButtonEles == null || p3LButtonEles.Length == 0)
+			IHtmlCollection<IElement> footerEles = doc.GetElementsByClassName(YAHOO_KANRENWORD_CLASS_NAME_FIRST);
+			if (footerEles == null || footerEles.Length == 0)
 			{
 				return;
 			}
 
-			IElement p3LButtonEle = p3LButtonEles[0];
+			IElement footerEle = footerEles[0];
 
-			IHtmlCollection<IElement> lists = p3LButtonEle.GetElementsByTagName("ul");
+			IHtmlCollection<IElement> lists = footerEle.GetElementsByTagName("ul");
 			IElement list = null;
 			string className = null;
 			if (lists == null || lists.Length == 0) return;

@@ -314,12 +314,12 @@ namespace Renraro.SearchEngine
                 return new List<SearchResult>();
             }
             var divElement = contentsElements[0];
-            HtmlElementCollection pointCollection, aCollection, pCollection;
+            HtmlElementCollection childCollection, aCollection, pCollection;
             HtmlElement aElement;
             SearchResult result;
             var results = new List<SearchResult>();
             var n = 0;
-            string clazz = null, cite = null;
+            string clazz = null, href = null;
             while (true)
             {
                 // GetAttribute and ToLower assume each sibling has a className value. The first
@@ -340,13 +340,13 @@ namespace Renraro.SearchEngine
                     continue;
                 }
                 n++;
-                pointCollection = divElement.Children;
-                if (pointCollection != null)
+                childCollection = divElement.Children;
+                if (childCollection != null)
                 {
-                    if (pointCollection.Count != 0)
+                    if (childCollection.Count != 0)
                     {
                         result = new SearchResult();
-                        foreach (HtmlElement element in pointCollection)
+                        foreach (HtmlElement element in childCollection)
                         {
                             clazz = element.GetAttribute("className").ToLower();
                             if (clazz == "hd")
@@ -366,8 +366,8 @@ namespace Renraro.SearchEngine
                                                 result.Title = StringUtil.KaraTo(aElement.InnerText, "");
                                                 try
                                                 {
-                                                    cite = CommonUtil.GetHref(aElement);
-                                                    result.Url = LinkUrlParse(cite);
+                                                    href = CommonUtil.GetHref(aElement);
+                                                    result.Url = LinkUrlParse(href);
                                                 }
                                                 catch (System.Exception)
                                                 {
