@@ -5,7 +5,7 @@ using Xunit;
 namespace Renraro.SearchEngine.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on, seen through what Search gives back from the stand-in server.
+    /// The rules the engines' searches rest on, seen through what Search gives back from the stand-in server.
     /// </summary>
     public class RuleTests
     {

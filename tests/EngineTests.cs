@@ -5,9 +5,9 @@ using Xunit;
 namespace Renraro.SearchEngine.Tests
 {
     /// <summary>
-    /// One test a job, through Search with a real WaitBrowser.
+    /// One test for each engine, through Search with a real WaitBrowser.
     /// </summary>
-    public class JobTests
+    public class EngineTests
     {
         [Fact]
         public void GoogleNewGivesTheNewerPagesResultsAndPutsBackTheCallersSettings()
